@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace FenmeTor.Windows;
+
+public partial class App : Application
+{
+}
