@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -383,6 +384,13 @@ public partial class MainWindow : Window
         EndpointError.QueryNotAllowed => "Укажите только домен, без параметров и якорей.",
         _ => "Проверьте адрес Box. Например: box.company.ru"
     };
+
+    /// <summary>
+    /// Hands the address to the system's default browser, so that nothing outside the Box opens in
+    /// the embedded view.
+    /// </summary>
+    private static void OpenExternal(string uri) =>
+        Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
 
     /// <summary>
     /// Cancellation must come before disposal so that a pending connect sees the cancel flag.
