@@ -56,6 +56,7 @@ public sealed class BoxVerifier : IDisposable
                 !root.TryGetProperty("ok", out var ok) ||
                 ok.ValueKind != JsonValueKind.True ||
                 !root.TryGetProperty("service", out var service) ||
+                service.ValueKind != JsonValueKind.String ||
                 !string.Equals(service.GetString(), "fenmetor", StringComparison.Ordinal))
             {
                 throw new VerificationException(VerificationFailure.NotABox);
